@@ -10,6 +10,13 @@ using NexusPc.Agent;
 
 public sealed record PendingAction(string ActionId, string Type);
 
+public enum HeartbeatResult
+{
+    Ok,
+    Failed,
+    UnknownDevice,
+}
+
 /// <summary>
 /// PendingActions defaults to an empty array, so non-Ok outcomes never carry null.
 /// </summary>
