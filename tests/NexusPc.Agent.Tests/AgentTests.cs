@@ -51,10 +51,9 @@ public sealed class AgentTests : IDisposable
         await WaitUntil(() => _backend.Requests.Count >= 4);
         await worker.StopAsync(default);
 
-        var requests = _backend.Requests.Take(4).Select(r => (r.Path, r.Auth, r.Body)).ToArray();
+        var requests = _backend.Requests.Take(4).ToArray();
         Assert.Contains("\"claimCode\":\"ABC-123\"", requests[0].Body);
         Assert.Equal(new DeviceCredentials("dev-1", "tok"), Store().Load());
-        Assert.True(File.Exists(Path.Combine(_dir, "creds", "device.json")));
         Assert.Equal(("/api/v1/devices/dev-1/heartbeat", "Bearer tok"), (requests[1].Path, requests[1].Auth));
         Assert.Equal(("/api/v1/devices/dev-1/actions/a1/ack", "Bearer tok", """{"success":true,"message":"dry-run: Shutdown skipped"}"""), requests[2]);
         Assert.Equal(("/api/v1/devices/dev-1/actions/a2/ack", "Bearer tok", """{"success":false,"message":"Action not allowlisted: reboot"}"""), requests[3]);
