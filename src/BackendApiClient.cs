@@ -89,17 +89,16 @@ public sealed class BackendApiClient
         });
 
         using var response = await _http.SendAsync(request, ct);
-        // The body is read before the status is examined, so a non-JSON error body makes this call
-        // throw.
-        var body = await response.Content.ReadFromJsonAsync<HeartbeatResponse>(JsonOptions, ct);
-
-        // Checked before the generic failure path so a 404 becomes UnknownDevice and can trigger
-        // re-claiming, not a plain failure.
+        // Checked before the body is read and before the generic failure path, so a 404 with any
+        // body becomes UnknownDevice and can trigger re-claiming, not a plain failure.
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             _logger.LogWarning("Dispositivo desconocido en la API (404); hay que volver a vincular");
             return new HeartbeatOutcome { Result = HeartbeatResult.UnknownDevice };
         }
+
+        // Read after the 404 check, so any other non-JSON error body still makes this call throw.
+        var body = await response.Content.ReadFromJsonAsync<HeartbeatResponse>(JsonOptions, ct);
 
         if (!response.IsSuccessStatusCode || body is not { Success: true })
         {

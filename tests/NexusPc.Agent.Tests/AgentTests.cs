@@ -63,7 +63,7 @@ public sealed class AgentTests : IDisposable
     public async Task Worker_UnknownDeviceClearsCredentials_ThenMissingAndRefusedCodesAreRetried()
     {
         Store().Save(new DeviceCredentials("old", "t0"));
-        _backend.Routes["/api/v1/devices/old/heartbeat"] = (HttpStatusCode.NotFound, """{"success":false}""");
+        _backend.Routes["/api/v1/devices/old/heartbeat"] = (HttpStatusCode.NotFound, "");
         _backend.Routes["/api/v1/devices/claim"] = (HttpStatusCode.BadRequest, """{"success":false,"message":"used"}""");
         var worker = Worker();
 
