@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Options;
-
 namespace NexusPc.Agent;
 
 public static class ClaimCodeSource
